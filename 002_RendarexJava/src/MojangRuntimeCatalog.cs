@@ -119,6 +119,7 @@ public sealed class MojangRuntimeCatalog
         var target = Path.Combine(_paths.Runtimes, SafeName.ForPathSegment(component));
         var downloads = new List<DownloadItem>();
         var links = new List<(string Path, string Target)>();
+        var executables = new List<string>();
         foreach (var (relative, file) in manifest.Files)
         {
             // Every manifest path goes through SafeJoin before anything is created, so one bad
@@ -138,6 +139,7 @@ public sealed class MojangRuntimeCatalog
                     break;
                 case "file" when file.Downloads?.Raw is { } raw:
                     downloads.Add(new DownloadItem(raw.Url, destination, raw.Sha1, raw.Size, relative));
+                    if (file.Executable) executables.Add(destination);
                     break;
                 case "link" when file.Target is not null:
                     links.Add((destination, file.Target));
@@ -171,6 +173,12 @@ public sealed class MojangRuntimeCatalog
             // so re-running an install never overwrites anything.
             if (source is not null && File.Exists(source) && !File.Exists(path)) File.Copy(source, path);
         }
+
+        // Downloaded files arrive without the execute bit the manifest asks for; Windows has none.
+        if (!OperatingSystem.IsWindows())
+            foreach (var path in executables)
+                File.SetUnixFileMode(path, File.GetUnixFileMode(path) | UnixFileMode.UserExecute
+                    | UnixFileMode.GroupExecute | UnixFileMode.OtherExecute);
 
         var java = Path.Combine(target, "bin", OperatingSystem.IsWindows() ? "java.exe" : "java");
         // Tagging the install as ManagedRuntime with its component name is what lets ResolveAsync
@@ -254,3 +262,10 @@ public sealed class RuntimeFileDownloads
     /// <summary>Compressed form; not used by this launcher.</summary>
     public RuntimeFileRef? Lzma { get; set; }
 }
+
+/// <summary>Reads the catalogue and the manifests with the feed's camelCase keys.</summary>
+[JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase,
+    IgnoreReadOnlyProperties = true, UseStringEnumConverter = true, WriteIndented = true)]
+[JsonSerializable(typeof(Dictionary<string, Dictionary<string, List<RuntimeEntry>>>))]
+[JsonSerializable(typeof(RuntimeManifest))]
+public sealed partial class RuntimeJsonContext : JsonSerializerContext;
