@@ -69,8 +69,9 @@ public sealed class JavaDetector
             { continue; }
 
             // Dedup uses the full path ignoring case, so "C:\Java\bin\java.exe" reached through
-            // PATH and again through the registry is inspected only once.
-            if (!File.Exists(full) || !seen.Add(full))
+            // PATH and again through the registry is inspected only once; a link counts as the
+            // file it leads to, so /usr/bin/java and the JDK it points at are one.
+            if (!File.Exists(full) || !seen.Add(new FileInfo(full).ResolveLinkTarget(true)?.FullName ?? full))
                 continue;
 
             // Inspection failures come back as a Result, so one broken install never aborts

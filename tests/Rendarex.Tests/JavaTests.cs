@@ -55,14 +55,17 @@ public class JavaTests
         JavaEnvironment.FakeJava(Path.Combine(data.Paths.Runtimes, "java-runtime-delta"), "21.0.3");
         string home = Path.Combine(data.Path, "jdk-11");
         JavaEnvironment.FakeJava(home, "11.0.2");
-        using var env = new JavaEnvironment(home, Path.Combine(home, "bin"), Path.GetDirectoryName(JavaEnvironment.MachineJava())!);
+        string link = Path.Combine(data.Path, "alt", "bin", "java");
+        Directory.CreateDirectory(Path.GetDirectoryName(link)!);
+        File.CreateSymbolicLink(link, JavaEnvironment.MachineJava());
+        using var env = new JavaEnvironment(home, Path.Combine(home, "bin"), Path.GetDirectoryName(JavaEnvironment.MachineJava())!, Path.GetDirectoryName(link)!);
         var manager = JavaEnvironment.Manager(data.Paths);
 
         var found = await manager.DetectAsync();
 
         Assert.Equal(("java-runtime-delta", JavaSource.ManagedRuntime, 21), (found[0].ManagedComponent, found[0].Source, found[0].MajorVersion));
         Assert.Single(found, j => j.HomeDirectory == home);
-        Assert.Contains(found, j => j is { MajorVersion: 17, Is64Bit: true, Source: JavaSource.Detected });
+        Assert.Single(found, j => j is { MajorVersion: 17, Is64Bit: true, Source: JavaSource.Detected });
         JavaEnvironment.FakeJava(Path.Combine(data.Paths.Runtimes, "java-runtime-gamma"), "17.0.8");
         Assert.Same(found, await manager.DetectAsync());
         Assert.Equal(2, (await manager.DetectAsync(refresh: true)).Count(j => j.Source == JavaSource.ManagedRuntime));
