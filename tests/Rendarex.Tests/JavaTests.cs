@@ -9,22 +9,24 @@ namespace Rendarex.Tests;
 [CollectionDefinition("Java environment", DisableParallelization = true)]
 public class JavaEnvironmentCollection;
 
-/// <summary>Sets JAVA_HOME and PATH for one test and puts them back afterwards.</summary>
+/// <summary>
+/// Sets JAVA_HOME and PATH for one test, and puts local application data and application data
+/// (where vendor folders and the official launcher's runtimes are searched) under its data folder.
+/// </summary>
 public sealed class JavaEnvironment : IDisposable
 {
-    private readonly string? _home = Environment.GetEnvironmentVariable("JAVA_HOME");
-    private readonly string? _path = Environment.GetEnvironmentVariable("PATH");
+    private static readonly string[] Names = ["JAVA_HOME", "PATH", "XDG_DATA_HOME", "XDG_CONFIG_HOME"];
+    private readonly string?[] _saved = Names.Select(Environment.GetEnvironmentVariable).ToArray();
 
-    public JavaEnvironment(string? javaHome, params string[] path)
+    public JavaEnvironment(TempFolder data, string? javaHome, params string[] path)
     {
-        Environment.SetEnvironmentVariable("JAVA_HOME", javaHome);
-        Environment.SetEnvironmentVariable("PATH", string.Join(Path.PathSeparator, path));
+        string?[] values = [javaHome, string.Join(Path.PathSeparator, path), Path.Combine(data.Path, "local"), Path.Combine(data.Path, "config")];
+        for (int i = 0; i < Names.Length; i++) Environment.SetEnvironmentVariable(Names[i], values[i]);
     }
 
     public void Dispose()
     {
-        Environment.SetEnvironmentVariable("JAVA_HOME", _home);
-        Environment.SetEnvironmentVariable("PATH", _path);
+        for (int i = 0; i < Names.Length; i++) Environment.SetEnvironmentVariable(Names[i], _saved[i]);
     }
 
     /// <summary>The machine's own java, found on PATH.</summary>
@@ -58,11 +60,14 @@ public class JavaTests
         string link = Path.Combine(data.Path, "alt", "bin", "java");
         Directory.CreateDirectory(Path.GetDirectoryName(link)!);
         File.CreateSymbolicLink(link, JavaEnvironment.MachineJava());
-        using var env = new JavaEnvironment(home, Path.Combine(home, "bin"), Path.GetDirectoryName(JavaEnvironment.MachineJava())!, Path.GetDirectoryName(link)!);
+        using var env = new JavaEnvironment(data, home, Path.Combine(home, "bin"), Path.GetDirectoryName(JavaEnvironment.MachineJava())!, Path.GetDirectoryName(link)!);
+        JavaEnvironment.FakeJava(Path.Combine(data.Path, "local", "Eclipse Adoptium", "jdk-8"), "1.8.0_412");
+        JavaEnvironment.FakeJava(Path.Combine(data.Path, "config", ".minecraft", "runtime", "java-runtime-alpha", "linux", "java-runtime-alpha"), "16.0.1");
         var manager = JavaEnvironment.Manager(data.Paths);
 
         var found = await manager.DetectAsync();
 
+        Assert.Equal([21, 17, 16, 11, 8], found.Select(j => j.MajorVersion));
         Assert.Equal(("java-runtime-delta", JavaSource.ManagedRuntime, 21), (found[0].ManagedComponent, found[0].Source, found[0].MajorVersion));
         Assert.Single(found, j => j.HomeDirectory == home);
         Assert.Single(found, j => j is { MajorVersion: 17, Is64Bit: true, Source: JavaSource.Detected });
@@ -125,7 +130,7 @@ public class JavaTests
         string[] bins = new[] { ("17-x86", "17.0.1", "x86"), ("17", "17.0.9", "amd64"), ("25", "25.0.1", "amd64"), ("21", "21.0.4", "amd64") }
             .Select(j => Path.GetDirectoryName(JavaEnvironment.FakeJava(Path.Combine(data.Path, "jdk-" + j.Item1), j.Item2, j.Item3))!)
             .ToArray();
-        using var env = new JavaEnvironment(null, bins);
+        using var env = new JavaEnvironment(data, null, bins);
         var manager = JavaEnvironment.Manager(data.Paths);
 
         var managed = await manager.ResolveAsync(17, "java-runtime-gamma", null, allowDownload: false);
@@ -146,7 +151,7 @@ public class JavaTests
         using var data = new TempFolder();
         string jdk21 = JavaEnvironment.FakeJava(Path.Combine(data.Path, "jdk-21"), "21.0.4");
         string jre8 = JavaEnvironment.FakeJava(Path.Combine(data.Path, "jre-8"), "1.8.0_412");
-        using var env = new JavaEnvironment(null);
+        using var env = new JavaEnvironment(data, null);
         var manager = JavaEnvironment.Manager(data.Paths);
 
         var pinned = await manager.ResolveAsync(17, "java-runtime-gamma", jdk21, allowDownload: true);

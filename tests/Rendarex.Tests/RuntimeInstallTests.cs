@@ -16,7 +16,7 @@ public sealed class RuntimeInstallTests : IDisposable
     private readonly TempFolder _served = new();
     private readonly TempFolder _data = new();
     private readonly RuntimeServer _server;
-    private readonly JavaEnvironment _env = new(null);
+    private readonly JavaEnvironment _env;
 
     public RuntimeInstallTests()
     {
@@ -27,6 +27,7 @@ public sealed class RuntimeInstallTests : IDisposable
         File.WriteAllText(Path.Combine(root, "lib", "sub", "data.txt"), "data");
         File.CreateSymbolicLink(Path.Combine(root, "lib", "current.txt"), "sub/data.txt");
         _server = new RuntimeServer(_served.Path);
+        _env = new JavaEnvironment(_data, null);
         Directory.CreateDirectory(_data.Paths.Cache);
         using var http = new HttpClient();
         File.WriteAllText(CatalogueCopy, http.GetStringAsync(_server.CatalogueUrl).Result);
@@ -84,7 +85,7 @@ public sealed class RuntimeInstallTests : IDisposable
     public async Task Resolve_downloads_the_component_before_taking_a_newer_major()
     {
         string newer = JavaEnvironment.FakeJava(Path.Combine(_data.Path, "jdk-25"), "25.0.1");
-        using var env = new JavaEnvironment(null, Path.GetDirectoryName(newer)!);
+        using var env = new JavaEnvironment(_data, null, Path.GetDirectoryName(newer)!);
 
         var chosen = await JavaEnvironment.Manager(_data.Paths).ResolveAsync(21, Component, null, allowDownload: true);
 
