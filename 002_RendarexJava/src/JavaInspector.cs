@@ -120,7 +120,7 @@ public static partial class JavaInspector
             bool x64 = os is null || os.Contains("64", StringComparison.Ordinal);
             return (version, major, vendor, x64);
         }
-        catch (IOException) { return null; }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return null; }
     }
 
     private static async Task<Result<JavaInstallation>> ProbeProcessAsync(
@@ -149,7 +149,9 @@ public static partial class JavaInspector
             // stall the process waiting for its output to be read.
             Task<string> stderr = process.StandardError.ReadToEndAsync(timeout.Token);
             Task<string> stdout = process.StandardOutput.ReadToEndAsync(timeout.Token);
-            await process.WaitForExitAsync(timeout.Token);
+            // A java that is given up on is stopped, so it does not go on running unseen.
+            try { await process.WaitForExitAsync(timeout.Token); }
+            catch (OperationCanceledException) { process.Kill(entireProcessTree: true); throw; }
 
             // java -version normally writes to stderr; stdout is appended for builds that print
             // there.

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using Rendarex.Core;
 using Rendarex.Core.Accounts;
 using Rendarex.Core.Profiles;
@@ -270,6 +271,18 @@ public class ServerAndSettingsTests
             Assert.Equal("{ broken", File.ReadAllText(file + ".corrupt"));
         }
         Assert.True(new JsonAccountStore(paths).AddLocal("Steve").IsSuccess);
+
+        // A broken file that cannot be moved aside either (immutable, so even root is refused).
+        File.WriteAllText(paths.AccountsFile, "{ broken");
+        File.WriteAllText(servers, "{ broken");
+        void Chattr(string flag) => Process.Start("chattr", [flag, paths.AccountsFile, servers])!.WaitForExit();
+        Chattr("+i");
+        try
+        {
+            Assert.Empty(new JsonAccountStore(paths).Accounts);
+            Assert.Empty(new JsonServerStore(paths).Servers);
+        }
+        finally { Chattr("-i"); }
     }
 }
 

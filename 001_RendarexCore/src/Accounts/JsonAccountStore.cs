@@ -127,7 +127,7 @@ public sealed class JsonAccountStore : IAccountStore
             // Moves the unreadable file aside so the next save starts fresh without overwriting
             // it; if the move fails, defaults are still used.
             try { File.Move(_file, _file + ".corrupt", overwrite: true); }
-            catch (IOException) { /* keep defaults */ }
+            catch (Exception moveEx) when (moveEx is IOException or UnauthorizedAccessException) { /* keep defaults */ }
             return new AccountsFile();
         }
     }

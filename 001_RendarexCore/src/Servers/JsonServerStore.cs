@@ -117,7 +117,7 @@ public sealed class JsonServerStore : IServerStore
         catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException)
         {
             // A bad file starts the list fresh rather than crashing the launcher at startup.
-            try { File.Move(_file, _file + ".corrupt", overwrite: true); } catch (IOException) { }
+            try { File.Move(_file, _file + ".corrupt", overwrite: true); } catch (Exception moveEx) when (moveEx is IOException or UnauthorizedAccessException) { }
             return new ServersFile();
         }
     }
