@@ -87,7 +87,7 @@ public static partial class JavaInspector
 
         try
         {
-            string? version = null, vendor = null, os = null;
+            string? version = null, vendor = null, arch = null;
             foreach (string line in File.ReadLines(file))
             {
                 int split = line.IndexOf('=');
@@ -102,7 +102,7 @@ public static partial class JavaInspector
                 {
                     case "JAVA_VERSION": version = value; break;
                     case "IMPLEMENTOR": vendor = value; break;
-                    case "OS_ARCH": os = value; break;
+                    case "OS_ARCH": arch = value; break;
                 }
             }
 
@@ -117,7 +117,7 @@ public static partial class JavaInspector
 
             // A missing OS_ARCH is taken as 64-bit; an arch such as "x86_64" or "aarch64" contains
             // "64".
-            bool x64 = os is null || os.Contains("64", StringComparison.Ordinal);
+            bool x64 = arch is null || arch.Contains("64", StringComparison.Ordinal);
             return (version, major, vendor, x64);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return null; }
@@ -137,7 +137,7 @@ public static partial class JavaInspector
             };
             start.ArgumentList.Add("-version");
 
-            using Process process = Process.Start(start)!;
+            using Process? process = Process.Start(start);
             if (process is null)
                 return Result<JavaInstallation>.Fail(ErrorCode.PathNotFound, "Java could not be started.");
 

@@ -49,8 +49,7 @@ public sealed class JsonAccountStore : IAccountStore
             // The first account added to an empty list becomes active; later upserts keep the
             // current active account.
             var active = _state.ActiveAccountId ?? account.Id;
-            var commit = Commit(_state with { Accounts = list, ActiveAccountId = active });
-            return commit.Map(_ => account);
+            return Commit(_state with { Accounts = list, ActiveAccountId = active }).Map(_ => account);
         }
     }
 
@@ -119,8 +118,8 @@ public sealed class JsonAccountStore : IAccountStore
         try
         {
             if (!File.Exists(_file)) return new AccountsFile();
-            var o = JsonSerializer.Deserialize(File.ReadAllText(_file), AccountsJsonContext.Default.AccountsFile);
-            return o ?? new AccountsFile();
+            return JsonSerializer.Deserialize(File.ReadAllText(_file), AccountsJsonContext.Default.AccountsFile)
+                   ?? new AccountsFile();
         }
         catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException)
         {

@@ -39,7 +39,7 @@ public sealed class JsonSettingsStore : ISettingsStore
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            return Result<bool>.Fail(ex is UnauthorizedAccessException ? Core.Errors.ErrorCode.PermissionDenied : Core.Errors.ErrorCode.DependencyUnavailable,
+            return Result<bool>.Fail(ex is UnauthorizedAccessException ? ErrorCode.PermissionDenied : ErrorCode.DependencyUnavailable,
                 "Settings could not be saved.",
                 new[] { new ErrorAction("settings.open-folder", "Open Folder", false), new ErrorAction("logs.view", "View Logs", false) });
         }
